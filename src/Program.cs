@@ -1,0 +1,123 @@
+using System;
+using System.Management;
+using System.IO;
+using Microsoft.Win32;
+using System.Threading;
+using System.Linq;
+
+namespace TRPC
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            // Checked first and anywhere in the arguments, so "/?" is never taken as a restore
+            // point description.
+            if (args.Contains("/?"))
+            {
+                Console.WriteLine("\n\nThe Restore Point Creator (TRPC)");
+                Console.WriteLine("Copyright (c) 2011-2013 Brightfield Software");
+                Console.WriteLine("\nDescription: ");
+                Console.WriteLine("\nCreates restore points that utilize the System Protection features of Windows. \nSystem protection is a feature that regularly creates and saves information \nabout your computer's system files and settings. System protection also saves \nprevious versions of files that you've modified. It saves these files in \nrestore points, which are created just before significant system events, such \nas the installation of a program or device driver.");
+                Console.WriteLine("\nUsage: ");
+                Console.WriteLine("\nEnter in the application name and then the description of the restore point.");
+                Console.WriteLine("\nExamples: ");
+                Console.WriteLine("D:\\TRPC.exe \"Manual Restore Point\"");
+                Console.WriteLine("D:\\TRPC.exe RestorePoint");
+                // Exit is required: a lone "/?" has length 1 and would otherwise fall into the
+                // single-argument branch and become the description.
+                Environment.Exit(0);
+            }
+
+            // With no arguments, a fixed default description is used.
+            if (args.Length == 0)
+            {
+                try
+                {
+                    // Writing under HKLM needs an elevated process. Without it this throws, and
+                    // the catch below only prints a generic error.
+                    RegistryKey subKeySystemRestore = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
+                    // A frequency of 0 lifts Windows' limit on how often restore points may be
+                    // made, so a recent point does not cause this one to be skipped.
+                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", (int)0, RegistryValueKind.DWord);
+                    Console.WriteLine("Creating Restore Point...");
+                    Thread.Sleep(2000);
+                    // The root of the system directory, such as "C:\", so protection is enabled on
+                    // the drive Windows runs from.
+                    string drive6 = Path.GetPathRoot(Environment.SystemDirectory);
+                    ManagementScope scope6 = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path6 = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options6 = new ObjectGetOptions();
+                    ManagementClass process6 = new ManagementClass(scope6, path6, options6);
+                    ManagementBaseObject inParams6 = process6.GetMethodParameters("Enable");
+                    // Blocks until protection is on, so the CreateRestorePoint call below does not
+                    // run against a disabled drive.
+                    inParams6["WaitTillEnabled"] = true;
+                    inParams6["Drive"] = drive6;
+                    //Invoke static manager
+                    process6.InvokeMethod("Enable", inParams6, null);
+                    ManagementScope scope3 = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path3 = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options3 = new ObjectGetOptions();
+                    ManagementClass process3 = new ManagementClass(scope3, path3, options3);
+                    ManagementBaseObject inParams3 = process3.GetMethodParameters("CreateRestorePoint");
+
+                    inParams3["Description"] = "Created by The Restore Point Creator";
+                    // In the WMI SystemRestore class, type 12 is MODIFY_SETTINGS and event 100 is
+                    // BEGIN_SYSTEM_CHANGE.
+                    inParams3["RestorePointType"] = 12;
+                    inParams3["EventType"] = 100;
+
+                    process3.InvokeMethod("CreateRestorePoint", inParams3, null);
+                    Console.WriteLine("Restore Point Is Being Created!");
+                }
+                catch
+                {
+                    // Every failure is swallowed here, and the process still exits with code 0.
+                    Console.WriteLine("Error creating restore point!");
+                }
+                // Exit is required: zero arguments also meets the args.Length < 2 test, which
+                // would run the creation again and read a missing args[0].
+                Environment.Exit(0);
+            }
+
+            // Reached only with exactly one argument, which becomes the description as given.
+            if (args.Length < 2)
+            {
+                try
+                {
+                    // The same steps as the default branch, except that the description comes from
+                    // args[0].
+                    Console.WriteLine("Creating Restore Point...");
+                    RegistryKey subKeySystemRestore = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
+                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", (int)0, RegistryValueKind.DWord);
+                    Thread.Sleep(2000);
+                    string drive = Path.GetPathRoot(Environment.SystemDirectory);
+                    ManagementScope scope = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options = new ObjectGetOptions();
+                    ManagementClass process = new ManagementClass(scope, path, options);
+                    ManagementBaseObject inParams = process.GetMethodParameters("Enable");
+                    inParams["WaitTillEnabled"] = true;
+                    inParams["Drive"] = drive;
+                    //Invoke static manager
+                    process.InvokeMethod("Enable", inParams, null);
+                    ManagementScope scope2 = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path2 = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options2 = new ObjectGetOptions();
+                    ManagementClass process2 = new ManagementClass(scope2, path2, options2);
+                    ManagementBaseObject inParams2 = process2.GetMethodParameters("CreateRestorePoint");
+                    inParams2["Description"] = args[0];
+                    inParams2["RestorePointType"] = 12;
+                    inParams2["EventType"] = 100;
+                    process2.InvokeMethod("CreateRestorePoint", inParams2, null);
+                    Console.WriteLine("Restore Point Is Being Created!");
+                }
+                catch
+                {
+                    Console.WriteLine("Error creating restore point!");
+                }
+            }
+        }
+    }
+}
