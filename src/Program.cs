@@ -43,8 +43,9 @@ namespace TRPC
                     Console.WriteLine("Creating Restore Point...");
                     Thread.Sleep(2000);
                     // The root of the system directory, such as "C:\", so protection is enabled on
-                    // the drive Windows runs from.
-                    string drive6 = Path.GetPathRoot(Environment.SystemDirectory);
+                    // the drive Windows runs from. The separator keeps the path from being empty
+                    // where SystemDirectory is (Mono), which GetPathRoot refuses.
+                    string drive6 = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
                     ManagementScope scope6 = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path6 = new ManagementPath("SystemRestore");
                     ObjectGetOptions options6 = new ObjectGetOptions();
@@ -92,7 +93,7 @@ namespace TRPC
                     RegistryKey subKeySystemRestore = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
                     subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", (int)0, RegistryValueKind.DWord);
                     Thread.Sleep(2000);
-                    string drive = Path.GetPathRoot(Environment.SystemDirectory);
+                    string drive = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
                     ManagementScope scope = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path = new ManagementPath("SystemRestore");
                     ObjectGetOptions options = new ObjectGetOptions();
