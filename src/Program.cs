@@ -56,7 +56,13 @@ namespace TRPC
                     inParams6["WaitTillEnabled"] = true;
                     inParams6["Drive"] = drive6;
                     //Invoke static manager
-                    process6.InvokeMethod("Enable", inParams6, null);
+                    ManagementBaseObject outParams6 = process6.InvokeMethod("Enable", inParams6, null);
+                    // A nonzero ReturnValue, here and after each WMI call below, is WMI's failure code:
+                    // it goes to the error line, and no success is printed.
+                    if ((uint)outParams6["ReturnValue"] != 0)
+                    {
+                        throw new InvalidOperationException();
+                    }
                     ManagementScope scope3 = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path3 = new ManagementPath("SystemRestore");
                     ObjectGetOptions options3 = new ObjectGetOptions();
@@ -69,7 +75,11 @@ namespace TRPC
                     inParams3["RestorePointType"] = 12;
                     inParams3["EventType"] = 100;
 
-                    process3.InvokeMethod("CreateRestorePoint", inParams3, null);
+                    ManagementBaseObject outParams3 = process3.InvokeMethod("CreateRestorePoint", inParams3, null);
+                    if ((uint)outParams3["ReturnValue"] != 0)
+                    {
+                        throw new InvalidOperationException();
+                    }
                     Console.WriteLine("Restore Point Is Being Created!");
                 }
                 catch
@@ -102,7 +112,11 @@ namespace TRPC
                     inParams["WaitTillEnabled"] = true;
                     inParams["Drive"] = drive;
                     //Invoke static manager
-                    process.InvokeMethod("Enable", inParams, null);
+                    ManagementBaseObject outParams = process.InvokeMethod("Enable", inParams, null);
+                    if ((uint)outParams["ReturnValue"] != 0)
+                    {
+                        throw new InvalidOperationException();
+                    }
                     ManagementScope scope2 = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path2 = new ManagementPath("SystemRestore");
                     ObjectGetOptions options2 = new ObjectGetOptions();
@@ -111,7 +125,11 @@ namespace TRPC
                     inParams2["Description"] = args[0];
                     inParams2["RestorePointType"] = 12;
                     inParams2["EventType"] = 100;
-                    process2.InvokeMethod("CreateRestorePoint", inParams2, null);
+                    ManagementBaseObject outParams2 = process2.InvokeMethod("CreateRestorePoint", inParams2, null);
+                    if ((uint)outParams2["ReturnValue"] != 0)
+                    {
+                        throw new InvalidOperationException();
+                    }
                     Console.WriteLine("Restore Point Is Being Created!");
                 }
                 catch
