@@ -45,38 +45,38 @@ namespace TRPC
                     // The root of the system directory, such as "C:\", so protection is enabled on
                     // the drive Windows runs from. The separator keeps the path from being empty
                     // where SystemDirectory is (Mono), which GetPathRoot refuses.
-                    string drive6 = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
-                    ManagementScope scope6 = new ManagementScope(@"\\localhost\root\default");
-                    ManagementPath path6 = new ManagementPath("SystemRestore");
-                    ObjectGetOptions options6 = new ObjectGetOptions();
-                    ManagementClass process6 = new ManagementClass(scope6, path6, options6);
-                    ManagementBaseObject inParams6 = process6.GetMethodParameters("Enable");
+                    string drive = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
+                    ManagementScope scope = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options = new ObjectGetOptions();
+                    ManagementClass systemRestore = new ManagementClass(scope, path, options);
+                    ManagementBaseObject inParams = systemRestore.GetMethodParameters("Enable");
                     // Blocks until protection is on, so the CreateRestorePoint call below does not
                     // run against a disabled drive.
-                    inParams6["WaitTillEnabled"] = true;
-                    inParams6["Drive"] = drive6;
+                    inParams["WaitTillEnabled"] = true;
+                    inParams["Drive"] = drive;
                     //Invoke static manager
-                    ManagementBaseObject outParams6 = process6.InvokeMethod("Enable", inParams6, null);
+                    ManagementBaseObject outParams = systemRestore.InvokeMethod("Enable", inParams, null);
                     // A nonzero ReturnValue, here and after each WMI call below, is WMI's failure code:
                     // it goes to the error line, and no success is printed.
-                    if ((uint)outParams6["ReturnValue"] != 0)
+                    if ((uint)outParams["ReturnValue"] != 0)
                     {
                         throw new InvalidOperationException();
                     }
-                    ManagementScope scope3 = new ManagementScope(@"\\localhost\root\default");
-                    ManagementPath path3 = new ManagementPath("SystemRestore");
-                    ObjectGetOptions options3 = new ObjectGetOptions();
-                    ManagementClass process3 = new ManagementClass(scope3, path3, options3);
-                    ManagementBaseObject inParams3 = process3.GetMethodParameters("CreateRestorePoint");
+                    ManagementScope scope2 = new ManagementScope(@"\\localhost\root\default");
+                    ManagementPath path2 = new ManagementPath("SystemRestore");
+                    ObjectGetOptions options2 = new ObjectGetOptions();
+                    ManagementClass systemRestore2 = new ManagementClass(scope2, path2, options2);
+                    ManagementBaseObject inParams2 = systemRestore2.GetMethodParameters("CreateRestorePoint");
 
-                    inParams3["Description"] = "Created by The Restore Point Creator";
+                    inParams2["Description"] = "Created by The Restore Point Creator";
                     // In the WMI SystemRestore class, type 12 is MODIFY_SETTINGS and event 100 is
                     // BEGIN_SYSTEM_CHANGE.
-                    inParams3["RestorePointType"] = 12;
-                    inParams3["EventType"] = 100;
+                    inParams2["RestorePointType"] = 12;
+                    inParams2["EventType"] = 100;
 
-                    ManagementBaseObject outParams3 = process3.InvokeMethod("CreateRestorePoint", inParams3, null);
-                    if ((uint)outParams3["ReturnValue"] != 0)
+                    ManagementBaseObject outParams2 = systemRestore2.InvokeMethod("CreateRestorePoint", inParams2, null);
+                    if ((uint)outParams2["ReturnValue"] != 0)
                     {
                         throw new InvalidOperationException();
                     }
@@ -107,12 +107,12 @@ namespace TRPC
                     ManagementScope scope = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path = new ManagementPath("SystemRestore");
                     ObjectGetOptions options = new ObjectGetOptions();
-                    ManagementClass process = new ManagementClass(scope, path, options);
-                    ManagementBaseObject inParams = process.GetMethodParameters("Enable");
+                    ManagementClass systemRestore = new ManagementClass(scope, path, options);
+                    ManagementBaseObject inParams = systemRestore.GetMethodParameters("Enable");
                     inParams["WaitTillEnabled"] = true;
                     inParams["Drive"] = drive;
                     //Invoke static manager
-                    ManagementBaseObject outParams = process.InvokeMethod("Enable", inParams, null);
+                    ManagementBaseObject outParams = systemRestore.InvokeMethod("Enable", inParams, null);
                     if ((uint)outParams["ReturnValue"] != 0)
                     {
                         throw new InvalidOperationException();
@@ -120,12 +120,12 @@ namespace TRPC
                     ManagementScope scope2 = new ManagementScope(@"\\localhost\root\default");
                     ManagementPath path2 = new ManagementPath("SystemRestore");
                     ObjectGetOptions options2 = new ObjectGetOptions();
-                    ManagementClass process2 = new ManagementClass(scope2, path2, options2);
-                    ManagementBaseObject inParams2 = process2.GetMethodParameters("CreateRestorePoint");
+                    ManagementClass systemRestore2 = new ManagementClass(scope2, path2, options2);
+                    ManagementBaseObject inParams2 = systemRestore2.GetMethodParameters("CreateRestorePoint");
                     inParams2["Description"] = args[0];
                     inParams2["RestorePointType"] = 12;
                     inParams2["EventType"] = 100;
-                    ManagementBaseObject outParams2 = process2.InvokeMethod("CreateRestorePoint", inParams2, null);
+                    ManagementBaseObject outParams2 = systemRestore2.InvokeMethod("CreateRestorePoint", inParams2, null);
                     if ((uint)outParams2["ReturnValue"] != 0)
                     {
                         throw new InvalidOperationException();
