@@ -39,7 +39,7 @@ namespace TRPC
                     RegistryKey subKeySystemRestore = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
                     // A frequency of 0 lifts Windows' limit on how often restore points may be
                     // made, so a recent point does not cause this one to be skipped.
-                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", (int)0, RegistryValueKind.DWord);
+                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", 0, RegistryValueKind.DWord);
                     Console.WriteLine("Creating Restore Point...");
                     Thread.Sleep(2000);
                     // The root of the system directory, such as "C:\", so protection is enabled on
@@ -101,7 +101,7 @@ namespace TRPC
                     // args[0].
                     Console.WriteLine("Creating Restore Point...");
                     RegistryKey subKeySystemRestore = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
-                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", (int)0, RegistryValueKind.DWord);
+                    subKeySystemRestore.SetValue("SystemRestorePointCreationFrequency", 0, RegistryValueKind.DWord);
                     Thread.Sleep(2000);
                     string drive = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
                     ManagementScope scope = new ManagementScope(@"\\localhost\root\default");
